@@ -20,7 +20,13 @@ namespace RadiocraftsConfigLib.Internal {
             tcpClient = new TcpClient();
             tcpClient.Client.NoDelay = true;  // https://msdn.microsoft.com/en-us/library/system.net.sockets.socket.sendtimeout(v=vs.110).aspx
             tcpClient.ReceiveTimeout = TIMEOUT_MS; // Used by tcpClient.GetStream().Read()
-            tcpClient.Connect(endpoint);
+            try {
+                tcpClient.Connect(endpoint);
+            } catch {
+                // The caller gets no object to close, so release the socket here
+                tcpClient.Close();
+                throw;
+            }
         }
 
         /// <summary>
