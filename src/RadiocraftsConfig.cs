@@ -115,7 +115,7 @@ namespace RadiocraftsConfigLib {
             }
         }
         public byte GetRFPower() {
-            byte? result = ReadConfigurationMemory(0x01); ;
+            byte? result = ReadConfigurationMemory(0x01);
             if (result.HasValue) {
                 return result.Value;
             }
@@ -137,7 +137,7 @@ namespace RadiocraftsConfigLib {
             }
         }
         public RFDataRate GetRFDataRate() {
-            byte? result = ReadConfigurationMemory(0x02); ;
+            byte? result = ReadConfigurationMemory(0x02);
             if (result.HasValue) {
                 return (RFDataRate)result.Value;
             }
@@ -155,7 +155,7 @@ namespace RadiocraftsConfigLib {
             }
         }
         public ProtocolMode GetProtocolMode() {
-            byte? result = ReadConfigurationMemory(0x03); ;
+            byte? result = ReadConfigurationMemory(0x03);
             if (result.HasValue) {
                 return (ProtocolMode)result.Value;
             }
@@ -194,7 +194,7 @@ namespace RadiocraftsConfigLib {
             }
         }
         public bool GetLocatorEnable() {
-            byte? result = ReadConfigurationMemory(0x2C); ;
+            byte? result = ReadConfigurationMemory(0x2C);
             if (result.HasValue) {
                 return (result.Value != 0);
             }
@@ -233,19 +233,19 @@ namespace RadiocraftsConfigLib {
             }
             value = ReadConfigurationMemory(0x2E);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 8);
+                result += (UInt32)value << 8;
             } else {
                 throw new Exception("Could not read UID1 from Radiocrafts configuration memory!");
             }
             value = ReadConfigurationMemory(0x2F);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 16);
+                result += (UInt32)value << 16;
             } else {
                 throw new Exception("Could not read UID2 from Radiocrafts configuration memory!");
             }
             value = ReadConfigurationMemory(0x30);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 24);
+                result += (UInt32)value << 24;
             } else {
                 throw new Exception("Could not read UID3 from Radiocrafts configuration memory!");
             }
@@ -280,19 +280,19 @@ namespace RadiocraftsConfigLib {
             }
             value = ReadConfigurationMemory(0x32);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 8);
+                result += (UInt32)value << 8;
             } else {
                 throw new Exception("Could not read SID1 from Radiocrafts configuration memory!");
             }
             value = ReadConfigurationMemory(0x33);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 16);
+                result += (UInt32)value << 16;
             } else {
                 throw new Exception("Could not read SID2 from Radiocrafts configuration memory!");
             }
             value = ReadConfigurationMemory(0x34);
             if (value.HasValue) {
-                result += (UInt32)((UInt32)value << 24);
+                result += (UInt32)value << 24;
             } else {
                 throw new Exception("Could not read SID3 from Radiocrafts configuration memory!");
             }
@@ -353,7 +353,7 @@ namespace RadiocraftsConfigLib {
                 return false; // Module data port is someone else
             }
             // Write to config memory
-            connection.WriteBytes(new byte[] { (byte)address, value, 0xFF });
+            connection.WriteBytes(new byte[] { address, value, 0xFF });
             return ReadPromt();
         }
 
